@@ -218,7 +218,7 @@ namespace Ixsator.OnlineTender.Entities {
     /// stored values meaningful while renumbering does not.
     /// </summary>
     public enum ApprovalType {
-        Proposal = 0,
+        ProposalApproval = 0,
         Absatin = 1
     }
 
