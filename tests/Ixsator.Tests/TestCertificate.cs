@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
+using Ixsator.Practices.Pki;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -53,7 +54,19 @@ namespace Ixsator.Tests
     /// <summary>The certificate that the tests sign with, in the store for the whole run.</summary>
     public sealed class StoreCertificate : IDisposable
     {
-        public TestCertificate Test { get; } = new TestCertificate("/O=Comsign Test/OU=Vendors/CN=Test Vendor").Import();
+        public TestCertificate Test { get; }
+
+        public StoreCertificate()
+        {
+            // Mono now and then gives this certificate back from its store without the private key that certmgr
+            // imported (about one run in twenty here); a new one is made then.
+            for (var tries = 1; ; tries++)
+            {
+                Test = new TestCertificate("/O=Comsign Test/OU=Vendors/CN=Test Vendor").Import();
+                if (tries == 5 || PkiUtils.FindCertificate(Test.Certificate.SerialNumber).PrivateKey != null) return;
+                Test.Dispose();
+            }
+        }
 
         public void Dispose() => Test.Dispose();
     }

@@ -55,7 +55,7 @@ namespace Ixsator.OnlineTender.WebPagePlugin
         /// <param name="hostIUnknownPtr">
         ///     A pointer to the host object adapter implemneted by the Plugin system 
         /// </param>
-        public void PluginInit(int hostIUnknownPtr)
+        public void PluginInit(long hostIUnknownPtr)
         {
             try
             {

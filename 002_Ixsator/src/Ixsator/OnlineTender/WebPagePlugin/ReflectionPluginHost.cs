@@ -8,7 +8,7 @@ namespace Ixsator.OnlineTender.WebPagePlugin
     {
         private readonly object _delegatee;
 
-        public ReflectionPluginHost(int hostIUnknownPtr)
+        public ReflectionPluginHost(long hostIUnknownPtr)
         {
             this._delegatee = Marshal.GetObjectForIUnknown(new IntPtr(hostIUnknownPtr));
         }
