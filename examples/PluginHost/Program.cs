@@ -5,6 +5,7 @@ namespace PluginHost
     using System.Linq;
     using System.Runtime.InteropServices;
     using System.Threading;
+    using System.Windows.Forms;
 
     using Ixsator.OnlineTender.WebPagePlugin;
 
@@ -41,6 +42,30 @@ namespace PluginHost
             this.Script = javaScript;
             this.CallbackCame.Set();
         }
+
+        /// <summary>
+        ///     Waits for the page callback as a browser's UI thread does: once a dialog has run on this thread, the
+        ///     upload completes through this thread's messages, so they are handled meanwhile.
+        /// </summary>
+        public bool WaitForCallback(TimeSpan timeout)
+        {
+            var end = DateTime.UtcNow + timeout;
+            var pump = SynchronizationContext.Current is WindowsFormsSynchronizationContext;
+            while (!this.CallbackCame.WaitOne(50))
+            {
+                if (DateTime.UtcNow > end)
+                {
+                    return false;
+                }
+
+                if (pump)
+                {
+                    Application.DoEvents();
+                }
+            }
+
+            return true;
+        }
     }
 
     public static class Program
@@ -68,7 +93,7 @@ namespace PluginHost
                 Console.WriteLine(result ?? "(null)");
             }
 
-            if (method.Name == "UploadApproval" && !adapter.CallbackCame.WaitOne(TimeSpan.FromSeconds(30)))
+            if (method.Name == "UploadApproval" && !adapter.WaitForCallback(TimeSpan.FromSeconds(30)))
             {
                 Console.Error.WriteLine("No callback within 30 seconds.");
             }
