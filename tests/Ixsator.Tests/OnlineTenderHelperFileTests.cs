@@ -26,7 +26,7 @@ namespace Ixsator.Tests
         [Fact]
         public void PluginInitOnAnotherHostShowsErrorBox()
         {
-            Plugin.Answer("Error on client component", null, () => new Plugin("http://portal.other.example/")).Dispose();
+            Plugin.Answer("Error on client component", Plugin.Accept(), () => new Plugin("http://portal.other.example/")).Dispose();
         }
 
         [Fact]
@@ -36,11 +36,11 @@ namespace Ixsator.Tests
             const string json = "{\"Comment\":\"שלום\"}";
             using (var plugin = new Plugin("http://127.0.0.1/"))
             {
-                Assert.Equal(draft, Plugin.Answer("Save a Tender Draft", draft, () => plugin.Helper.SaveDraft(json)));
-                Assert.Equal(json, Plugin.Answer("Load a Saved Tender Draft", draft, () => plugin.Helper.LoadProposal()));
+                Assert.Equal(draft, Plugin.Answer("Save a Tender Draft", Plugin.Accept(draft), () => plugin.Helper.SaveDraft(json)));
+                Assert.Equal(json, Plugin.Answer("Load a Saved Tender Draft", Plugin.Accept(draft), () => plugin.Helper.LoadProposal()));
                 var size = new FileInfo(draft).Length;
                 Assert.Equal($"{{\"Path\":\"{draft}\",\"Size\":{size}}}",
-                    Plugin.Answer("Attach", draft, () => plugin.Helper.OpenFileDialog("Attach", "All Files (*.*)|*.*")));
+                    Plugin.Answer("Attach", Plugin.Accept(draft), () => plugin.Helper.OpenFileDialog("Attach", "All Files (*.*)|*.*")));
             }
         }
     }

@@ -24,11 +24,10 @@ namespace Ixsator.Tests
         public void Dispose() => Helper.PluginTerm();
 
         /// <summary>
-        /// Runs call, which shows a dialog on this thread; a timer ticking in the dialog's own message loop finds the
-        /// window titled title on the virtual screen, types text (if any) into its file name box and presses its
-        /// accept button. Asserts that the window came.
+        /// Runs call, which may show a dialog on this thread; a timer ticking in the dialog's own message loop finds the
+        /// window titled title on the virtual screen and answers it. Asserts that the window came, or did not.
         /// </summary>
-        public static T Answer<T>(string title, string text, Func<T> call)
+        public static T Answer<T>(string title, Action<Form> answer, Func<T> call, bool shows = true)
         {
             var answered = false;
             using (var timer = new Timer { Interval = 300 })
@@ -39,15 +38,28 @@ namespace Ixsator.Tests
                     if (dialog == null) return;
                     timer.Stop();
                     answered = true;
-                    if (text != null) Descendants(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = text;
-                    dialog.AcceptButton.PerformClick();
+                    answer(dialog);
                 };
                 timer.Start();
                 var result = call();
-                Assert.True(answered, "no window titled " + title);
+                Assert.True(shows == answered, (shows ? "no window titled " : "unexpected window ") + title);
                 return result;
             }
         }
+
+        /// <summary>Types fileName (if any) into a file dialog's name box, then presses the dialog's accept button.</summary>
+        public static Action<Form> Accept(string fileName = null) => dialog =>
+        {
+            if (fileName != null) Descendants(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
+            dialog.AcceptButton.PerformClick();
+        };
+
+        /// <summary>Chooses the certificate with this serial in the certificate picker, then presses OK.</summary>
+        public static Action<Form> Choose(string serial) => picker =>
+        {
+            Descendants(picker).OfType<ListView>().Single().Items.Cast<ListViewItem>().First(i => i.SubItems[1].Text == serial).Selected = true;
+            picker.AcceptButton.PerformClick();
+        };
 
         static IEnumerable<Control> Descendants(Control control) =>
             control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));

@@ -53,7 +53,7 @@ namespace Ixsator.Tests
             this.portal = portal;
         }
 
-        static string Approval(string id, ApprovalType type, object info) => JsonConvert.SerializeObject(new ApprovalInfo
+        internal static string Approval(string id, ApprovalType type, object info) => JsonConvert.SerializeObject(new ApprovalInfo
         {
             Id = id, Type = type, Html = "<p>approval</p>", Xml = "<approval/>", Json = JsonConvert.SerializeObject(info)
         });
