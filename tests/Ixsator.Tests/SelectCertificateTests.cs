@@ -1,20 +1,14 @@
 using System.Windows.Forms;
-using Ixsator.OnlineTender.Entities;
 using Xunit;
 
 namespace Ixsator.Tests
 {
     [Collection("store")]
-    public class SelectCertificateTests : IClassFixture<Portal>
+    public class SelectCertificateTests
     {
         readonly StoreCertificate store;
-        readonly Portal portal;
 
-        public SelectCertificateTests(StoreCertificate store, Portal portal)
-        {
-            this.store = store;
-            this.portal = portal;
-        }
+        public SelectCertificateTests(StoreCertificate store) { this.store = store; }
 
         [Fact]
         public void PickerOnLoopbackPageGivesChosenSerialOrNullOnCancel()
@@ -32,22 +26,6 @@ namespace Ixsator.Tests
         {
             using (var plugin = new Plugin("https://www.tender-portal.example/"))
                 Assert.Null(Plugin.Answer("Select Certificate", Plugin.Accept(), plugin.Helper.SelectCertificate, shows: false));
-        }
-
-        [Fact]
-        public void UploadWithoutSerialSignsWithChosenCertificate()
-        {
-            var abstain = UploadApprovalTests.Approval("4004", ApprovalType.Absatin, new AbstainInfo { TenderId = 7 });
-            using (var plugin = new Plugin("http://localhost/"))
-            {
-                Plugin.Answer("Select Certificate", Plugin.Choose(store.Test.Certificate.SerialNumber), () =>
-                {
-                    plugin.Helper.UploadApproval(portal.Url, "PUT", "", abstain, "done");
-                    return 0;
-                });
-                Assert.True(plugin.Host.WaitForCallback(System.TimeSpan.FromSeconds(30)), "no callback");
-                Assert.Equal("done({\"succeed\":true,\"data\":\"4004\"})", plugin.Host.Script);
-            }
         }
     }
 }

@@ -53,14 +53,14 @@ namespace Ixsator.Tests
             this.portal = portal;
         }
 
-        internal static string Approval(string id, ApprovalType type, object info) => JsonConvert.SerializeObject(new ApprovalInfo
+        static string Approval(string id, ApprovalType type, object info) => JsonConvert.SerializeObject(new ApprovalInfo
         {
             Id = id, Type = type, Html = "<p>approval</p>", Xml = "<approval/>", Json = JsonConvert.SerializeObject(info)
         });
 
-        static string Upload(string url, string serial, string approvalJson, string page = "http://localhost/")
+        static string Upload(string url, string serial, string approvalJson)
         {
-            using (var plugin = new Plugin(page))
+            using (var plugin = new Plugin("http://localhost/"))
             {
                 plugin.Helper.UploadApproval(url, "POST", serial, approvalJson, "done");
                 Assert.True(plugin.Host.WaitForCallback(TimeSpan.FromSeconds(30)), "no callback");
@@ -106,6 +106,14 @@ namespace Ixsator.Tests
 
             script = Upload($"http://127.0.0.1:{Portal.FreePort()}/", store.Test.Certificate.SerialNumber, abstain);
             Assert.StartsWith("done({\"succeed\":false,\"data\":{\"message\":", script);
+        }
+
+        [Fact]
+        public void UploadWithoutSerialSignsWithChosenCertificate()
+        {
+            var abstain = Approval("4004", ApprovalType.Absatin, new AbstainInfo { TenderId = 7 });
+            var script = Plugin.Answer("Select Certificate", Plugin.Choose(store.Test.Certificate.SerialNumber), () => Upload(portal.Url, "", abstain));
+            Assert.Equal("done({\"succeed\":true,\"data\":\"4004\"})", script);
         }
     }
 }
