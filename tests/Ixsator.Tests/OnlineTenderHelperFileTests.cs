@@ -26,7 +26,7 @@ namespace Ixsator.Tests
         [Fact]
         public void PluginInitOnAnotherHostShowsErrorBox()
         {
-            Plugin.Answer("Error on client component", Plugin.Accept(), () => new Plugin("http://portal.other.example/")).Dispose();
+            Plugin.Answer("Error on client component", Plugin.Accept(), () => new Plugin("http://eviltender-portal.example/")).Dispose();
         }
 
         [Fact]

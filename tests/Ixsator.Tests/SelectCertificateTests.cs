@@ -11,21 +11,14 @@ namespace Ixsator.Tests
         public SelectCertificateTests(StoreCertificate store) { this.store = store; }
 
         [Fact]
-        public void PickerOnLoopbackPageGivesChosenSerialOrNullOnCancel()
+        public void PickerOnPortalPageGivesChosenSerialOrNullOnCancel()
         {
             var serial = store.Test.Certificate.SerialNumber;
-            using (var plugin = new Plugin("http://localhost/"))
+            using (var plugin = new Plugin("https://www.tender-portal.example/"))
             {
                 Assert.Equal(serial, Plugin.Answer("Select Certificate", Plugin.Choose(serial), plugin.Helper.SelectCertificate));
                 Assert.Null(Plugin.Answer("Select Certificate", picker => ((Button)picker.CancelButton).PerformClick(), plugin.Helper.SelectCertificate));
             }
-        }
-
-        [Fact]
-        public void PortalPageGetsNoPicker()
-        {
-            using (var plugin = new Plugin("https://www.tender-portal.example/"))
-                Assert.Null(Plugin.Answer("Select Certificate", Plugin.Accept(), plugin.Helper.SelectCertificate, shows: false));
         }
     }
 }

@@ -65,7 +65,7 @@ namespace Ixsator.OnlineTender.WebPagePlugin
 
                 // ensure the user is on the tender site
                 var location = new Uri(this._pluginHost.GetLocation());
-                if (!location.IsLoopback && !location.Host.EndsWith("tender-portal.example", StringComparison.InvariantCultureIgnoreCase))
+                if (!IsTenderSite(location))
                 {
                     Log.Warn("Unexpected exception loading plugin");
                     throw new ApplicationException("Unexpected exception loading plugin");
@@ -97,7 +97,7 @@ namespace Ixsator.OnlineTender.WebPagePlugin
             try
             {
                 var location = new Uri(this._pluginHost.GetLocation());
-                if (!location.IsLoopback)
+                if (!IsTenderSite(location))
                 {
                     return null;
                 }
@@ -254,7 +254,7 @@ namespace Ixsator.OnlineTender.WebPagePlugin
 
                     Action<WebRequest> requestAction = null;
 
-                    if (string.IsNullOrEmpty(certificateSerialNumber))
+                        if (string.IsNullOrEmpty(certificateSerialNumber))
                     {
                         certificateSerialNumber = this.SelectCertificate();
                     }
@@ -326,6 +326,15 @@ namespace Ixsator.OnlineTender.WebPagePlugin
             {
                 this.ShowPluginError("uploadUpproval", ex);
             }
+        }
+
+        /// <summary>
+        ///     Tells whether the page is on the tender site: this machine, tender-portal.example or one of its sub-domains.
+        /// </summary>
+        private static bool IsTenderSite(Uri location)
+        {
+            return location.IsLoopback
+                   || ("." + location.Host).EndsWith(".tender-portal.example", StringComparison.InvariantCultureIgnoreCase);
         }
 
         private static void ValidateZip(byte[] externalZipBytes)
