@@ -24,9 +24,10 @@ namespace Ixsator.Tests
         }
 
         [Fact]
-        public void PluginInitOnAnotherHostShowsErrorBox()
+        public void PageOffTheTenderSiteGetsErrorBoxesAndNoResults()
         {
-            Plugin.Answer("Error on client component", Plugin.Accept(), () => new Plugin("http://eviltender-portal.example/")).Dispose();
+            using (var plugin = Plugin.Answer("Error on client component", Plugin.Accept(), () => new Plugin("http://eviltender-portal.example/")))
+                Assert.Null(Plugin.Answer("Error on client component", Plugin.Accept(), () => plugin.Helper.UpdateAttachmentInfos("[{\"Path\":\"a.pdf\"}]")));
         }
 
         [Fact]

@@ -115,5 +115,16 @@ namespace Ixsator.Tests
             var script = Plugin.Answer("Select Certificate", Plugin.Choose(store.Test.Certificate.SerialNumber), () => Upload(portal.Url, "", abstain));
             Assert.Equal("done({\"succeed\":true,\"data\":\"4004\"})", script);
         }
+
+        [Fact]
+        public void PageOffTheTenderSiteUploadsNothing()
+        {
+            var abstain = Approval("5005", ApprovalType.Absatin, new AbstainInfo { TenderId = 7 });
+            using (var plugin = Plugin.Answer("Error on client component", Plugin.Accept(), () => new Plugin("http://eviltender-portal.example/")))
+            {
+                plugin.Helper.UploadApproval(portal.Url, "POST", store.Test.Certificate.SerialNumber, abstain, "done");
+                Assert.False(plugin.Host.WaitForCallback(TimeSpan.FromSeconds(5)), plugin.Host.Script);
+            }
+        }
     }
 }

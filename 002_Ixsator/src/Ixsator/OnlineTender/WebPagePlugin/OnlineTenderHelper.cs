@@ -73,6 +73,8 @@ namespace Ixsator.OnlineTender.WebPagePlugin
             }
             catch (Exception ex)
             {
+                // without a host the plugin's methods refuse to work for this page
+                this._pluginHost = null;
                 this.ShowPluginError("PluginInit", ex);
             }
         }
@@ -116,6 +118,7 @@ namespace Ixsator.OnlineTender.WebPagePlugin
         {
             try
             {
+                this.EnsureTenderSite();
                 var dlg = new OpenFileDialog
                               {
                                   CheckFileExists = true, 
@@ -142,6 +145,7 @@ namespace Ixsator.OnlineTender.WebPagePlugin
         {
             try
             {
+                this.EnsureTenderSite();
                 var dlg = new SaveFileDialog
                               {
                                   DefaultExt = "tender", 
@@ -181,6 +185,7 @@ namespace Ixsator.OnlineTender.WebPagePlugin
         {
             try
             {
+                this.EnsureTenderSite();
                 var serializer = new JavaScriptSerializer();
                 var attachmentInfos =
                     serializer.Deserialize<AttachementInfo[]>(attachmentInfosJson);
@@ -198,6 +203,7 @@ namespace Ixsator.OnlineTender.WebPagePlugin
         {
             try
             {
+                this.EnsureTenderSite();
                 var dlg = new OpenFileDialog
                               {
                                   CheckFileExists = true, 
@@ -254,7 +260,8 @@ namespace Ixsator.OnlineTender.WebPagePlugin
 
                     Action<WebRequest> requestAction = null;
 
-                        if (string.IsNullOrEmpty(certificateSerialNumber))
+                    this.EnsureTenderSite();
+                    if (string.IsNullOrEmpty(certificateSerialNumber))
                     {
                         certificateSerialNumber = this.SelectCertificate();
                     }
@@ -335,6 +342,17 @@ namespace Ixsator.OnlineTender.WebPagePlugin
         {
             return location.IsLoopback
                    || ("." + location.Host).EndsWith(".tender-portal.example", StringComparison.InvariantCultureIgnoreCase);
+        }
+
+        /// <summary>
+        ///     Throws unless PluginInit found the page on the tender site.
+        /// </summary>
+        private void EnsureTenderSite()
+        {
+            if (this._pluginHost == null)
+            {
+                throw new InvalidOperationException("The plugin works on the tender site only");
+            }
         }
 
         private static void ValidateZip(byte[] externalZipBytes)
