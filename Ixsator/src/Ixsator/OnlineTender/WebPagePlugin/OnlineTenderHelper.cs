@@ -141,7 +141,7 @@ namespace Ixsator.OnlineTender.WebPagePlugin
             return null;
         }
 
-        public string SaveDraft(string proppsalJson)
+        public string SaveDraft(string proposalJson)
         {
             try
             {
@@ -159,7 +159,7 @@ namespace Ixsator.OnlineTender.WebPagePlugin
                               };
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
-                    File.WriteAllText(dlg.FileName, proppsalJson, Encoding.UTF8);
+                    File.WriteAllText(dlg.FileName, proposalJson, Encoding.UTF8);
 
                     return dlg.FileName;
                 }
@@ -216,8 +216,8 @@ namespace Ixsator.OnlineTender.WebPagePlugin
 
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
-                    var a = new AttachementInfo { Path = dlg.FileName, Size = (new FileInfo(dlg.FileName)).Length };
-                    return new JavaScriptSerializer().Serialize(a);
+                    var attachment = new AttachementInfo { Path = dlg.FileName, Size = (new FileInfo(dlg.FileName)).Length };
+                    return new JavaScriptSerializer().Serialize(attachment);
                 }
             }
             catch (Exception ex)
@@ -408,8 +408,8 @@ namespace Ixsator.OnlineTender.WebPagePlugin
         /// <param name="proposalInfo">
         /// The proposal info.
         /// </param>
-        /// <param name="absainInfo">
-        /// The absain info.
+        /// <param name="abstainInfo">
+        /// The abstain info.
         /// </param>
         /// <returns>
         /// The <see cref="byte[]"/>.
@@ -418,14 +418,14 @@ namespace Ixsator.OnlineTender.WebPagePlugin
             ApprovalInfo approvalInfo, 
             X509Certificate2 certificate, 
             ProposalInfo proposalInfo = null, 
-            AbstainInfo absainInfo = null)
+            AbstainInfo abstainInfo = null)
         {
             string zipName = string.Format(
                 "{0}_{1}.zip", 
                 approvalInfo.Id, 
                 approvalInfo.Type == ApprovalType.ProposalApproval
                     ? proposalInfo.Tender.Header.Id
-                    : absainInfo.TenderId);
+                    : abstainInfo.TenderId);
 
             var internalZipBytes = CreateInternalZip(
                 approvalInfo, approvalInfo.Type == ApprovalType.ProposalApproval ? proposalInfo.Attachments : null);
