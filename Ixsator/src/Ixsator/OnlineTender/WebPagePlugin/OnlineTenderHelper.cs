@@ -258,8 +258,6 @@ namespace Ixsator.OnlineTender.WebPagePlugin
                     byte[] externalZipBytes;
                     WebClient client;
 
-                    Action<WebRequest> requestAction = null;
-
                     this.EnsureTenderSite();
                     if (string.IsNullOrEmpty(certificateSerialNumber))
                     {
@@ -293,8 +291,7 @@ namespace Ixsator.OnlineTender.WebPagePlugin
                         // vaildty
                         ValidateZip(externalZipBytes);
 
-                        requestAction = req => ((HttpWebRequest)req).ClientCertificates.Add(certificate);
-                        client = new WebClientEx(requestAction);
+                        client = new WebClientEx(req => ((HttpWebRequest)req).ClientCertificates.Add(certificate));
                         client.UploadDataCompleted +=
                             (s, e) =>
                             {

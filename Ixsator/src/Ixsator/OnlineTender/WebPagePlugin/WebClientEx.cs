@@ -16,7 +16,7 @@ namespace Ixsator.OnlineTender.WebPagePlugin
 
         protected override WebRequest GetWebRequest(Uri address)
         {
-            var req = (HttpWebRequest)base.GetWebRequest(address);
+            var req = base.GetWebRequest(address);
 
             _requestAction(req);
 
