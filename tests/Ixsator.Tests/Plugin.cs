@@ -12,6 +12,10 @@ namespace Ixsator.Tests
     /// <summary>The real plug-in, started the way the example host starts it.</summary>
     public sealed class Plugin : IDisposable
     {
+        // Mono's WinForms context posts to the thread that made the process's first control, and xunit moves tests
+        // between threads, so an upload after a dialog would complete on a thread that no longer runs messages.
+        static Plugin() => WindowsFormsSynchronizationContext.AutoInstall = false;
+
         public HostAdapter Host { get; }
         public OnlineTenderHelper Helper { get; } = new OnlineTenderHelper();
 
